@@ -221,6 +221,7 @@ class SetupForm : Form
         t.Controls.Add(title);
 
         Label body = new Label();
+        body.UseMnemonic = false;
         body.AutoSize = true;
         body.MaximumSize = new System.Drawing.Size(440, 0);
         body.Margin = new Padding(3, 6, 3, 12);
@@ -307,7 +308,7 @@ class SetupForm : Form
             buttons.Controls.Add(settings);
             buttons.Controls.Add(preview);
             // "/s" runs the screensaver full screen from its installed path.
-            preview.Click += delegate { Launch(Paths.SystemScr, "/s"); };
+            preview.Click += delegate { Launch(Path.GetFullPath(Paths.SystemScr), "/s"); };
             settings.Click += delegate { Launch("control.exe", "desk.cpl,,@screensaver"); };
         }
 
