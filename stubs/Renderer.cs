@@ -40,9 +40,8 @@ internal class Renderer {
             }
             // A quilt cell's tint moves the first colour toward the second; the glow brightens it.
             float tint = p.Tint > 2 ? Math.Min(1f, p.Tint % 2) : 0, glow = .4f + .6f * p.Glow;
-            using (SolidBrush b = new SolidBrush(Color.FromArgb(Byte((pal[0] + (pal[3] - pal[0]) * tint) * glow),
-                Byte((pal[1] + (pal[4] - pal[1]) * tint) * glow), Byte((pal[2] + (pal[5] - pal[2]) * tint) * glow))))
-                g.FillPolygon(b, pts);
+            Func<int, int> ch = j => Byte((pal[j] + (pal[j + 3] - pal[j]) * tint) * glow);
+            using (SolidBrush b = new SolidBrush(Color.FromArgb(ch(0), ch(1), ch(2)))) g.FillPolygon(b, pts);
         }
     }
 }
