@@ -4,7 +4,6 @@
 #include <iconv.h>
 #include <stdio.h>
 #include <stdlib.h>
-#include <string.h>
 #include <uchar.h>
 
 #define SPI_SETSCREENSAVETIMEOUT 0x000F
