@@ -131,7 +131,7 @@ static class Admin
         if (Directory.Exists(Paths.AppDir))
         {
             // The three pings take about two seconds, giving this process time to exit before
-            // rmdir removes its own folder.
+            // rmdir removes the setup folder.
             ProcessStartInfo psi = new ProcessStartInfo("cmd.exe",
                 "/c ping -n 3 127.0.0.1 >nul & rmdir /s /q \"" + Paths.AppDir + "\"");
             psi.CreateNoWindow = true;
@@ -534,6 +534,16 @@ static class Program
 
         // Errors here are ignored, and setup carries on with default scaling.
         try { Native.SetProcessDPIAware(); } catch { }
+        // The installed setup would hold its folder until the form closes, after the delayed
+        // removal has run, so uninstall goes on from a copy in the temp folder.
+        string self = Application.ExecutablePath;
+        if (mode == "/uninstall" && string.Equals(Path.GetFullPath(self), Path.GetFullPath(Paths.AppSetup), StringComparison.OrdinalIgnoreCase))
+        {
+            string copy = Path.Combine(Path.GetTempPath(), "BrassSteamSetup-" + Guid.NewGuid().ToString("N") + ".exe");
+            File.Copy(self, copy, true);
+            Process.Start(copy, "/uninstall");
+            return 0;
+        }
         Application.EnableVisualStyles();
         Application.Run(new SetupForm(mode == "/uninstall"));
         return 0;
