@@ -148,11 +148,11 @@ static class User
     {
         // The wait is given in seconds, so the form's 1 to 120 minutes becomes 60 to 7200. For
         // example, 5 minutes is 300.
-        Native.SystemParametersInfo(0x000F, (uint)(minutes * 60), IntPtr.Zero, 0x3);   // SPI_SETSCREENSAVETIMEOUT
-        Native.SystemParametersInfo(0x0011, 1, IntPtr.Zero, 0x3);                      // SPI_SETSCREENSAVEACTIVE
+        Native.SystemParametersInfo(Native.SPI_SETSCREENSAVETIMEOUT, (uint)(minutes * 60), IntPtr.Zero, Native.SPIF_UPDATE);
+        Native.SystemParametersInfo(Native.SPI_SETSCREENSAVEACTIVE, 1, IntPtr.Zero, Native.SPIF_UPDATE);
         // Windows reads the screensaver from this value, so it is written after timeout and active
         // are set.
-        using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Control Panel\Desktop"))
+        using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Paths.DesktopKey))
         {
             k.SetValue("SCRNSAVE.EXE", scrPath);
             Log.Write("screensaver path now: " + k.GetValue("SCRNSAVE.EXE") + ", wait " + minutes + " min");
@@ -161,7 +161,7 @@ static class User
 
     public static bool IsCurrent()
     {
-        using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop"))
+        using (RegistryKey k = Registry.CurrentUser.OpenSubKey(Paths.DesktopKey))
         {
             string v = k == null ? null : k.GetValue("SCRNSAVE.EXE") as string;
             // Matching is by name fragment and ignores case, because the stored path may differ in
@@ -176,11 +176,11 @@ static class User
         // another chosen screensaver is left alone.
         if (IsCurrent())
         {
-            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Control Panel\Desktop"))
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Paths.DesktopKey))
                 k.DeleteValue("SCRNSAVE.EXE", false);
-            Native.SystemParametersInfo(0x0011, 0, IntPtr.Zero, 0x3);                  // SPI_SETSCREENSAVEACTIVE
+            Native.SystemParametersInfo(Native.SPI_SETSCREENSAVEACTIVE, 0, IntPtr.Zero, Native.SPIF_UPDATE);
         }
-        Registry.CurrentUser.DeleteSubKeyTree(@"Software\BrassSteamSaver", false);
+        Registry.CurrentUser.DeleteSubKeyTree(Paths.SettingsKey, false);
     }
 }
 
