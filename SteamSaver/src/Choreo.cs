@@ -1,8 +1,4 @@
 using System;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Runtime.InteropServices;
-using System.Windows.Forms;
 
 namespace SteamSaver {
 // ---------------------------------------------------------------------------
@@ -209,7 +205,7 @@ internal class Choreo {
     static float Surge(float t) {
         // Each 2 s bar adds 1.15 in total (0.8 + 0.35). Both eases are complete by q = 2, so the
         // value is continuous at bar edges.
-        float n = (float)Math.Floor(t / 2f), q = t - n * 2f;
+        float n = (float)Math.Floor(t / BAR), q = t - n * BAR;
         return n * 1.15f + .8f * Smooth(q / .8f) + .35f * Smooth((q - .6f) / .6f);
     }
 
@@ -257,24 +253,22 @@ internal class Choreo {
 
         int[] hero = new int[ND1];
         PickHeroes(Kind, 0, n, hero, HERO1);
-        // The loop is fixed at 5 to match ND1 and the length of HERO1.
-        for (int j = 0; j < 5; j++) {
+        for (int j = 0; j < ND1; j++) {
             int id = hero[j];
             float s = HeroS(j, t);
             X[id].P = HeroPath(j, s, asp);
-            Q rr = Fly(HeroPath(j, s - .004f, asp), X[id].P, HeroPath(j, s + .004f, asp),
+            X[id].R = Fly(HeroPath(j, s - .004f, asp), X[id].P, HeroPath(j, s + .004f, asp),
                 .004f, out _, out float fl1, j < 3);
-            X[id].R = rr;
             X[id].S = j < 3 ? .4f + .06f * Hash(j, 79) : .26f; X[id].Glow = .4f + 1f * Beat(t); X[id].Calm = 1;
             X[id].A = fl1;
         }
 
         // 70 % of the non-hero cells trail the heroes and the rest form the flock. Example: n =
         // 170 gives 115 trailers.
-        int nSig = (int)((n - 5) * 0.7f), si = 0;
+        int nSig = (int)((n - ND1) * 0.7f), si = 0;
         for (int i = 0; i < n; i++) {
             bool isH = false;
-            for (int j = 0; j < 5; j++) if (hero[j] == i) { isH = true; break; }
+            for (int j = 0; j < ND1; j++) if (hero[j] == i) { isH = true; break; }
             if (isH) continue;
             int k = Kind[i];
             float r = Hash(i, 81), d = Hash(i, 82), v = Hash(i, 83);
@@ -309,9 +303,9 @@ internal class Choreo {
                 float d3 = -2.2f - 1.2f * r;
                 // The half-width grows with depth, so the sweep spans the visible width at z = d3.
                 // Positions wrap within [-sw, sw).
-                float sw = asp * (3 - d3) / 3 + .3f, per = 2 * sw;
-                float x = ((Mod(d * per + t * (0.03f + 0.05f * v), per)) - sw);
-                X[i].P = new V3(x, (2 * v - 1) * (3 - d3) / 3 * .95f + .1f * (float)Math.Sin(t * .3 + i), d3);
+                float sw = asp * (CAM_D - d3) / CAM_D + .3f, per = 2 * sw;
+                float x = Mod(d * per + t * (0.03f + 0.05f * v), per) - sw;
+                X[i].P = new V3(x, (2 * v - 1) * (CAM_D - d3) / CAM_D * .95f + .1f * (float)Math.Sin(t * .3 + i), d3);
                 X[i].R = Q.Axis(new V3(0, 1, 0), t * .3f + i) * Q.Axis(new V3(0, 0, 1), .3f * (float)Math.Sin(t * .4 + i));
                 X[i].S = .08f / dens * (.8f + .4f * d); X[i].Glow = .2f + .6f * Beat(t - .3f * r); X[i].Calm = .6f;
             }
@@ -355,12 +349,11 @@ internal class Choreo {
         // The search starts at 1 so the core is never taken as a hero.
         PickHeroes(Kind, 1, m, hero, HERO2);
         // The three lead machines on their orbits.
-        for (int j = 0; j < 3; j++) {
+        for (int j = 0; j < ND2; j++) {
             int id = hero[j];
             X[id].P = Orbit(j, t, asp);
-            Q qq = Fly(Orbit(j, t - .01f, asp), X[id].P, Orbit(j, t + .01f, asp),
+            X[id].R = Fly(Orbit(j, t - .01f, asp), X[id].P, Orbit(j, t + .01f, asp),
                 .01f, out _, out float fl2, j < 2);
-            X[id].R = qq;
             X[id].S = j < 2 ? .3f : .2f; X[id].Glow = .4f + 1f * g; X[id].Calm = 1;
             X[id].A = fl2;
         }
@@ -376,7 +369,7 @@ internal class Choreo {
         // zero.
         int nr = m - 3, slot = 0;
         for (int i = 1; i < m; i++) {
-            bool isH = false; for (int j = 0; j < 3; j++) if (hero[j] == i) { isH = true; break; }
+            bool isH = false; for (int j = 0; j < ND2; j++) if (hero[j] == i) { isH = true; break; }
             if (isH) continue;
             float f = (float)slot / (nr - 1); slot++;
             // The cells are split in proportion to band radius, so the outer bands, being longer,
@@ -494,7 +487,7 @@ internal class Choreo {
 
         for (int i = 0; i < n; i++) {
             int cx = i % cols, cy = i / cols;
-            V3 g = new V3(((cx - (cols - 1) * 0.5f) * sp), ((cy - (rows - 1) * 0.5f) * sp), 0);
+            V3 g = new V3((cx - (cols - 1) * 0.5f) * sp, (cy - (rows - 1) * 0.5f) * sp, 0);
             float R = g.Len / diag;
 
             int sun = SunCell(g, t);

@@ -1,7 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Windows.Forms;
-
 namespace SteamSaver {
 /// <summary>
 /// Field meanings depend on the renderer that fills them.
