@@ -17,7 +17,7 @@ internal class Choreo {
     public float Aspect;
     readonly float dens, sceneLen;            // density scale, scene length
     static Curve airshipShape;
-    const int ND1 = 5, ND2 = 3;               // hero counts of the lanes and the dance
+    const int LANE_HEROES = 5, DANCE_HEROES = 3;  // hero counts of the lanes and the dance
     const float CYC = 19f;
     Pose[] A = new Pose[0], B = new Pose[0];
     public int[] Kind = new int[0];
@@ -251,24 +251,24 @@ internal class Choreo {
         Ensure(n);
         Pose[] X = toB ? B : A;
 
-        int[] hero = new int[ND1];
-        PickHeroes(Kind, 0, n, hero, HERO1);
-        for (int j = 0; j < ND1; j++) {
+        int[] hero = new int[LANE_HEROES];
+        PickHeroes(Kind, 0, n, hero, LANE_HERO_KINDS);
+        for (int j = 0; j < LANE_HEROES; j++) {
             int id = hero[j];
             float s = HeroS(j, t);
             X[id].P = HeroPath(j, s, asp);
             X[id].R = Fly(HeroPath(j, s - .004f, asp), X[id].P, HeroPath(j, s + .004f, asp),
-                .004f, out _, out float fl1, j < 3);
+                .004f, out _, out float flap, j < 3);
             X[id].S = j < 3 ? .4f + .06f * Hash(j, 79) : .26f; X[id].Glow = .4f + 1f * Beat(t); X[id].Calm = 1;
-            X[id].A = fl1;
+            X[id].A = flap;
         }
 
         // 70 % of the non-hero cells trail the heroes and the rest form the flock. Example: n =
         // 170 gives 115 trailers.
-        int nSig = (int)((n - ND1) * 0.7f), si = 0;
+        int nSig = (int)((n - LANE_HEROES) * 0.7f), si = 0;
         for (int i = 0; i < n; i++) {
             bool isH = false;
-            for (int j = 0; j < ND1; j++) if (hero[j] == i) { isH = true; break; }
+            for (int j = 0; j < LANE_HEROES; j++) if (hero[j] == i) { isH = true; break; }
             if (isH) continue;
             int k = Kind[i];
             float r = Hash(i, 81), d = Hash(i, 82), v = Hash(i, 83);
@@ -280,32 +280,32 @@ internal class Choreo {
                 // li counts lines behind the hero. Each further line sits later on the path and on
                 // a wider circle.
                 int li = si / 4 + 1;
-                float mf = HeroS(h, t);
+                float heroS = HeroS(h, t);
                 float dir = Hash(h, 76) < .5f ? -1f : 1f;
                 // Stepping against the hero's direction places the trailer behind it, not ahead.
-                float sm = mf - dir * (.13f + .05f * li + .02f * r);
+                float sm = heroS - dir * (.13f + .05f * li + .02f * r);
                 V3 p = HeroPath(h, sm, asp);
                 V3 step = HeroPath(h, sm + dir * .004f, asp) - p;
-                V3 d2 = step.Norm;
-                V3 side = V3.Cross(d2, new V3(0, 1, 0)).Norm;
-                V3 up = V3.Cross(side, d2);
+                V3 fwd = step.Norm;
+                V3 side = V3.Cross(fwd, new V3(0, 1, 0)).Norm;
+                V3 up = V3.Cross(side, fwd);
                 float ph = d * 6.28f + t * (1.2f + 1.3f * v) * (v < .5f ? -1f : 1f);
                 float disc = .04f + .02f * li * (.7f + .6f * r);
                 X[i].P = p + (side * (float)Math.Cos(ph) + up * (float)Math.Sin(ph)) * disc;
-                if (Facing(k)) { X[i].R = Fly(p - step, p, p + step, .004f, out _, out float fl3, k == 0);
-                    X[i].A = fl3; }
+                if (Facing(k)) { X[i].R = Fly(p - step, p, p + step, .004f, out _, out float flap, k == 0);
+                    X[i].A = flap; }
                 else { X[i].R = Q.Axis(new V3(r - .5f, d - .5f, v - .5f).Norm, t * (1 + 1.6f * d) + v * 6); }
                 X[i].S = .1f / dens * Math.Max(.35f, 1.05f - .035f * li) * (.85f + .3f * v);
                 X[i].Glow = .3f + 1.1f * Beat(t - .07f * li); X[i].Calm = .15f;
                 si++;
             } else {
                 // The flock: tiny symbols far behind the lines, drifting across.
-                float d3 = -2.2f - 1.2f * r;
-                // The half-width grows with depth, so the sweep spans the visible width at z = d3.
+                float depth = -2.2f - 1.2f * r;
+                // The half-width grows with depth, so the sweep spans the visible width at that z.
                 // Positions wrap within [-sw, sw).
-                float sw = asp * (CAM_D - d3) / CAM_D + .3f, per = 2 * sw;
+                float sw = asp * (CAM_D - depth) / CAM_D + .3f, per = 2 * sw;
                 float x = Mod(d * per + t * (0.03f + 0.05f * v), per) - sw;
-                X[i].P = new V3(x, (2 * v - 1) * (CAM_D - d3) / CAM_D * .95f + .1f * (float)Math.Sin(t * .3 + i), d3);
+                X[i].P = new V3(x, (2 * v - 1) * (CAM_D - depth) / CAM_D * .95f + .1f * (float)Math.Sin(t * .3 + i), depth);
                 X[i].R = Q.Axis(new V3(0, 1, 0), t * .3f + i) * Q.Axis(new V3(0, 0, 1), .3f * (float)Math.Sin(t * .4 + i));
                 X[i].S = .08f / dens * (.8f + .4f * d); X[i].Glow = .2f + .6f * Beat(t - .3f * r); X[i].Calm = .6f;
             }
@@ -345,51 +345,51 @@ internal class Choreo {
         X[0].R = Q.Axis(new V3(0, 1, 0), .25f * (float)Math.Sin(t * .21)) * Q.Axis(new V3(1, 0, 0), .1f * (float)Math.Sin(t * .17));
         X[0].S = .5f; X[0].Glow = .3f + g; X[0].Calm = 1;
 
-        int[] hero = new int[ND2];
+        int[] hero = new int[DANCE_HEROES];
         // The search starts at 1 so the core is never taken as a hero.
-        PickHeroes(Kind, 1, m, hero, HERO2);
+        PickHeroes(Kind, 1, m, hero, DANCE_HERO_KINDS);
         // The three lead machines on their orbits.
-        for (int j = 0; j < ND2; j++) {
+        for (int j = 0; j < DANCE_HEROES; j++) {
             int id = hero[j];
             X[id].P = Orbit(j, t, asp);
             X[id].R = Fly(Orbit(j, t - .01f, asp), X[id].P, Orbit(j, t + .01f, asp),
-                .01f, out _, out float fl2, j < 2);
+                .01f, out _, out float flap, j < 2);
             X[id].S = j < 2 ? .3f : .2f; X[id].Glow = .4f + 1f * g; X[id].Calm = 1;
-            X[id].A = fl2;
+            X[id].A = flap;
         }
         // The bands: radius, tilt, turn and step of each; the cells are shared out
         // among them by their radius.
-        float fade = Math.Min(1.2f, asp / 1.3f);
-        float[] RD = { .78f, 1.12f, 1.46f };
-        float[] SC = { 1.2f, 1.3f, 1.1f };
-        float[] DR = { .3f, -.35f, .05f };
-        float[] TL = { .16f, -.12f, .09f };
-        float RS = RD[0] + RD[1] + RD[2];
+        float fit = Math.Min(1.2f, asp / 1.3f);
+        float[] radius = { .78f, 1.12f, 1.46f };
+        float[] tilt = { 1.2f, 1.3f, 1.1f };
+        float[] turn = { .3f, -.35f, .05f };
+        float[] step = { .16f, -.12f, .09f };
+        float radiusSum = radius[0] + radius[1] + radius[2];
         // nr counts band cells, the non-heroes after the core. With n at least 60, nr - 1 is never
         // zero.
         int nr = m - 3, slot = 0;
         for (int i = 1; i < m; i++) {
-            bool isH = false; for (int j = 0; j < ND2; j++) if (hero[j] == i) { isH = true; break; }
+            bool isH = false; for (int j = 0; j < DANCE_HEROES; j++) if (hero[j] == i) { isH = true; break; }
             if (isH) continue;
             float f = (float)slot / (nr - 1); slot++;
             // The cells are split in proportion to band radius, so the outer bands, being longer,
             // get more cells. Example: 0.78 / 3.36 puts about 23 % in the inner band.
-            int b = f < RD[0] / RS ? 0 : (f < (RD[0] + RD[1]) / RS ? 1 : 2);
-            float a0 = b == 0 ? 0f : (b == 1 ? RD[0] / RS : (RD[0] + RD[1]) / RS);
-            float a1 = b == 0 ? RD[0] / RS : (b == 1 ? (RD[0] + RD[1]) / RS : 1f);
+            int b = f < radius[0] / radiusSum ? 0 : (f < (radius[0] + radius[1]) / radiusSum ? 1 : 2);
+            float a0 = b == 0 ? 0f : (b == 1 ? radius[0] / radiusSum : (radius[0] + radius[1]) / radiusSum);
+            float a1 = b == 0 ? radius[0] / radiusSum : (b == 1 ? (radius[0] + radius[1]) / radiusSum : 1f);
             // w2 is the cell's fraction of the way around its own band, 0..1.
             float w2 = (f - a0) / (a1 - a0);
-            float dub = RD[b] * fade * (1 + .08f * Beat(t - .25f * b));   // pause and surge, together
-            float a = w2 * 2 * (float)Math.PI + Tick(t + .11f * b, TL[b]);  // a step, then a beat
-            Q rot = Q.Axis(new V3(0, 0, 1), DR[b]) * Q.Axis(new V3(1, 0, 0), SC[b]);
-            V3 p = Rot(rot, new V3(dub * (float)Math.Cos(a), dub * (float)Math.Sin(a), 0)) + new V3(0, 0.02f, -0.25f);
+            float r = radius[b] * fit * (1 + .08f * Beat(t - .25f * b));   // pause and surge, together
+            float a = w2 * 2 * (float)Math.PI + Tick(t + .11f * b, step[b]);  // a step, then a beat
+            Q rot = Q.Axis(new V3(0, 0, 1), turn[b]) * Q.Axis(new V3(1, 0, 0), tilt[b]);
+            V3 p = Rot(rot, new V3(r * (float)Math.Cos(a), r * (float)Math.Sin(a), 0)) + new V3(0, 0.02f, -0.25f);
             // Multiplying by the sign of the band's step turns the facing kinds toward the way the
             // band moves.
-            V3 toward = Rot(rot, new V3(-(float)Math.Sin(a), (float)Math.Cos(a), 0)) * (TL[b] < 0 ? -1f : 1f);
+            V3 toward = Rot(rot, new V3(-(float)Math.Sin(a), (float)Math.Cos(a), 0)) * (step[b] < 0 ? -1f : 1f);
             int k = Kind[i];
             X[i].P = p;
-            if (Facing(k)) { X[i].R = Fly(p - toward * .01f, p, p + toward * .01f, .01f, out _, out float fl4, true);
-                X[i].A = fl4; }
+            if (Facing(k)) { X[i].R = Fly(p - toward * .01f, p, p + toward * .01f, .01f, out _, out float flap, true);
+                X[i].A = flap; }
             else         { X[i].R = Q.Axis(new V3(0, 1, 0), .4f * (float)Math.Sin(a + t * .3)) *
                                     Q.Axis(new V3(0, 0, 1), .15f * (float)Math.Sin(t * .5 + i)); }   // back and forth, and around
             X[i].S = .1f / dens;
@@ -408,8 +408,8 @@ internal class Choreo {
     // A point on the ring at angle th, morphed toward the airship outline and
     // swaying less once it is the airship.
     static V3 Loop(float th, float morph, float t) {
-        float c = (float)Math.Sin(th), cc = (float)Math.Cos(th);
-        V3 ring = new V3(1.55f * cc, .62f * c * (1f + .2f * (float)Math.Sin(2f * th + t * .6))
+        float sin = (float)Math.Sin(th), cos = (float)Math.Cos(th);
+        V3 ring = new V3(1.55f * cos, .62f * sin * (1f + .2f * (float)Math.Sin(2f * th + t * .6))
                                        + .1f * (float)Math.Sin(3f * th - t * .8),
                              .42f * (float)Math.Sin(2f * th) + .15f * (float)Math.Cos(3f * th + t * .5));
         // th over 2π maps one turn of the ring onto one pass of the airship curve.
@@ -518,7 +518,7 @@ internal class Choreo {
             // Cells alternate lines by i % 3. Their place along the ring comes from i / 3, spread
             // over one turn.
             float u = (float)((float)(i / 3) / perLane * 2f * Math.PI + t * .3f);
-            int ksid = Kind[i];
+            int k = Kind[i];
             V3 pos = Loop(u, mor, t);
             V3 tap = Loop(u + .01f, mor, t) - pos;
             V3 tt = tap.Norm;
@@ -529,7 +529,7 @@ internal class Choreo {
                 pos = pos + (side * (float)Math.Cos(ang) + up * (float)Math.Sin(ang)) * (.18f - .15f * mor);
             }
             to.P = new V3(pos.X * 1.05f, pos.Y, pos.Z - .15f);
-            if (Facing(ksid)) {
+            if (Facing(k)) {
                 // Bank follows the slope of the path, clamped to ±0.6 rad. Cells moving left are
                 // turned half around so they still face forward.
                 float bank = Math.Max(-.6f, Math.Min(.6f, (float)Math.Atan2(tt.Y, Math.Abs(tt.X))));
@@ -683,7 +683,7 @@ internal class Choreo {
     // Share of each kind when cells are given their kinds.
     static readonly float[] KWEIGHT = { .08f, .14f, .11f, .09f, .1f, .09f, .08f, .09f, .11f, .11f };
     // The kinds wanted as heroes in the lanes and in the dance.
-    static readonly int[] HERO1 = { 0, 0, 0, 4, 4 };
-    static readonly int[] HERO2 = { 0, 0, 4 };
+    static readonly int[] LANE_HERO_KINDS = { 0, 0, 0, 4, 4 };
+    static readonly int[] DANCE_HERO_KINDS = { 0, 0, 4 };
 }
 }
